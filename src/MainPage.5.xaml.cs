@@ -24,48 +24,6 @@ namespace UVCWindows
 {
     public sealed partial class MainPage : Page
     {
-        private async Task InitializeCameraAsync()
-        {
-            // Runs only when a camera is chosen and no capture session exists, so repeated calls
-            // do not create a second MediaCapture for the same device.
-            if (currentCameraDeviceItem.CameraDevice != null && _mediaCapture == null)
-            {
-                _mediaCapture = new MediaCapture();
-                _mediaCapture.Failed += MediaCapture_Failed;
-
-                MediaCaptureInitializationSettings settings = new MediaCaptureInitializationSettings();
-                settings.VideoDeviceId = currentCameraDeviceItem.CameraDevice.Id;
-                // Null audio source keeps initialization to video only, so no microphone access is
-                // requested.
-                settings.AudioSource = null;
-
-                try
-                {
-                    await _mediaCapture.InitializeAsync(settings);
-                    // Set only after InitializeAsync succeeds; a denied-access failure leaves it
-                    // false and skips preview and control setup below.
-                    _isInitialized = true;
-                }
-                catch (UnauthorizedAccessException)
-                {
-                    Debug.WriteLine("The app was denied access to the camera");
-                }
-
-                // Preview must start before the format list is built, and controls are enabled
-                // last, after the version query inside EnableCameraControl completes.
-                if (_isInitialized)
-                {
-                    await StartPreviewAsync();
-                    await InitializeCameraUIAsync();
-                    await EnableCameraControl();
-                }
-
-                // Runs whether or not initialization succeeded, so the UI reflects a failed start
-                // as well.
-                UpdateUi();
-            }
-        }
-
         private async Task StartPreviewAsync()
         {
             // Keeps the display on while the preview is shown; released again in
@@ -74,31 +32,6 @@ namespace UVCWindows
             PreviewControl.Source = _mediaCapture;
             await _mediaCapture.StartPreviewAsync();
             _isPreviewing = true;
-        }
-
-        private async Task CleanupCameraAsync()
-        {
-            _isPreviewing = false;
-            // UI elements may only be touched on the dispatcher thread; this method is also called
-            // from the capture Failed event, which need not arrive on it.
-            await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, delegate
-            {
-                PreviewControl.Source = null;
-                if (_displayRequest != null)
-                {
-                    try
-                    {
-                        // RequestRelease throws InvalidOperationException when no matching
-                        // RequestActive is outstanding, so a cleanup without an active request is
-                        // ignored.
-                        _displayRequest.RequestRelease();
-                    }
-                    catch (InvalidOperationException)
-                    {
-                        
-                    }
-                }
-            });
         }
 
         private async Task InitializeCameraUIAsync()

@@ -189,16 +189,6 @@ namespace UVCWindows
                 CustomFilePath.Text = file.Path;
         }
 
-        private async Task UploadCustomFile(byte index)
-        {
-            // Without a picked file the upload is skipped, yet the caller still goes on to re-read
-            // the version.
-            if (file != null)
-            {
-                await ixrifenControl.Upload(index, file);
-            }
-        }
-
         private async void OnUpdateButtonClicked(Object sender, RoutedEventArgs e)
         {
             UpdateButton.IsEnabled = false;

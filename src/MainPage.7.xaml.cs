@@ -44,27 +44,6 @@ namespace UVCWindows
 			);
 		}
 
-		private async Task<Version> GetVersionFromServer( string getType)
-		{
-			string getURL = string.Empty;
-
-			getURL = updateServerProtocol + "://" +
-						updateServerBaseUrl + ":" + updateServerPort.ToString() +
-						"/version/" + getType;
-
-			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(getURL);
-			using (HttpWebResponse response = (HttpWebResponse)(await request.GetResponseAsync()))
-			using (Stream reply = response.GetResponseStream())
-			using (StreamReader readStream = new StreamReader(reply))
-			{
-				string versionString = await readStream.ReadToEndAsync();
-				Version version = new Version();
-
-				version.FromString(versionString);
-
-				return version;
-			}
-		}
 		#endregion
 
 		#region IxrifenControl

@@ -91,31 +91,6 @@ namespace UVCWindows
             }
         }
 
-        // Initialization
-        protected override async void OnNavigatedTo(NavigationEventArgs e)
-        {
-            // Prevent the screen from sleeping while the camera is running
-            _displayRequest.RequestActive();
-
-            // The handler is called directly with null args so the UI setup runs once on
-            // navigation. On this first call noDeviceCameraDeviceItem is still null, so
-            // InitializeCameraUIAsync only resets the server defaults.
-            SystemMediaControls_PropertyChanged(_systemMediaControls, null);
-
-            // Finding Available cameras
-            await FindCameraDeviceByPanelAsync();
-
-            await InitializeCameraAsync();
-            // The preview starts only after initialization has assigned _mediaCapture.
-            await StartPreviewAsync();
-        }
-        protected override async void OnNavigatingFrom(NavigatingCancelEventArgs e)
-        {
-            // Handling of this event is included for completeness, as it will only fire when navigating between pages and this sample only includes one page        
-            _displayRequest.RequestRelease();
-            await CleanupCameraAsync();
-        }
-
         private async void SystemMediaControls_PropertyChanged(SystemMediaTransportControls sender, SystemMediaTransportControlsPropertyChangedEventArgs args)
         {
             await InitializeCameraUIAsync();
@@ -241,20 +216,6 @@ namespace UVCWindows
             }
         }
 
-        private async Task StartPreviewAsync()
-        {
-            Debug.WriteLine("StartPreviewAsync");
-
-            // Set the preview source in the UI
-            PreviewControl.Source = _mediaCapture;
-
-            // Start the preview
-            await _mediaCapture.StartPreviewAsync();
-            // StopPreviewAsync and CleanupCameraAsync read this flag so they never stop a preview
-            // that was not started.
-            _isPreviewing = true;
-        }
-
         private async Task StopPreviewAsync()
         {
             Debug.WriteLine("StopPreviewAsync");
@@ -270,29 +231,6 @@ namespace UVCWindows
         #endregion Initialization of Camera
 
         #region Camera UI initialization
-        private async Task InitializeCameraUIAsync()
-        {
-            // The server settings are reset to the defaults every time the transport controls
-            // change, so any earlier value is overwritten. SetupUiAsync repeats the same
-            // assignment.
-            updateServerProtocol = WEB_SERVICE_DEFAULT_PROTOCOL;
-            updateServerBaseUrl = WEB_SERVICE_DEFAULT_HOST;
-            updateServerPort = WEB_SERVICE_DEFAULT_PORT;
-            updateServerAccessToken = WEB_SERVICE_DEFAULT_ACCESS_TOKEN;
-
-            // The placeholder item exists only after FindCameraDeviceByPanelAsync has run. Until
-            // then the window is not resized and SetupUiAsync is not called.
-            if (noDeviceCameraDeviceItem != null)
-            {
-                Debug.WriteLine("noDeviceCameraDeviceItem != null");
-
-                //Setting Window Size
-                await ApplicationView.GetForCurrentView().TryResizeViewAsync(new Windows.Foundation.Size(1600, 900));
-
-                await SetupUiAsync();
-            }
-        }
-
         private async Task CleanupUiAsync()
         {
             Debug.WriteLine("CleanupUiAsync");
@@ -302,12 +240,6 @@ namespace UVCWindows
             updateServerBaseUrl = null;
             updateServerAccessToken = null;
             checkVersionTimer = null;
-        }
-
-        private async Task CleanupCameraUIAsync()
-        {
-            Debug.WriteLine("CleanupCameraUIAsync");
-            await DisableCameraControl();
         }
 
         private async Task CleanupCameraAsync()
@@ -358,16 +290,6 @@ namespace UVCWindows
         #endregion
 
         #region MediaCapture Delegates
-        private async void MediaCapture_Failed(MediaCapture sender, MediaCaptureFailedEventArgs errorEventArgs)
-        {
-            // The code is printed as hex, for example 0xC00D3704 rather than a negative decimal.
-            Debug.WriteLine("MediaCapture_Failed: (0x{0:X}) {1}", errorEventArgs.Code, errorEventArgs.Message);
-
-            // On failure the whole camera and control state is torn down. No reinitialization
-            // happens here.
-            await CleanupCameraAsync();
-        }
-
         public async Task GetVersionFromCamera()
         {
             try
@@ -490,33 +412,6 @@ namespace UVCWindows
             }
         }
 
-        public async Task EnableCameraControl()
-        {
-            if (_mediaCapture != null)
-            {
-                // Front-panel cameras get one fixed IXRIFEN device path and every other panel gets the
-                // other. No enumeration takes place here.
-                if (currentCameraDeviceItem.EnclosureLocationPanel == Windows.Devices.Enumeration.Panel.Front)
-                {
-                    await Enable_Ixrifen_Control(@"\\?\usb#vid_2b7e&pid_7103&mi_00#7&23636b63&0&0000#{e5323777-f976-4f5b-9b55-b94699c46e44}\global");
-                }
-                else
-                {
-                    await Enable_Ixrifen_Control(@"\\?\usb#vid_2b7e&pid_7101&mi_00#7&1ecc2d14&0&0000#{e5323777-f976-4f5b-9b55-b94699c46e44}\global");
-                }
-            }
-        }
-
-        public async Task DisableCameraControl()
-        {
-            if (_mediaCapture != null)
-            {
-                // This is skipped when _mediaCapture is null, so after disposal ixrifenControl stays
-                // in place.
-                Disable_Ixrifen_Control();
-            }
-        }
-
         #endregion
 
         #region Helper functions
@@ -569,61 +464,6 @@ namespace UVCWindows
         }
         #endregion
 
-        private async Task FindCameraDeviceByPanelAsync()
-        {
-            Windows.Media.Capture.MediaCaptureInitializationSettings _captureInitSettings;
-
-            var allVideoDevices = await DeviceInformation.FindAllAsync(DeviceClass.VideoCapture);
-
-            // The combo box is rebuilt on every call, and Calculate_ScrollViewerMenu_Height calls
-            // this on each window resize. The selection is therefore lost each time.
-            CameraDevices.Items.Clear();
-
-            // The placeholder always sits at index 0. Real cameras, when added, start at index 1,
-            // and Camera_SwitchCamera_Button_Clicked relies on this layout.
-            noDeviceCameraDeviceItem = new CameraDeviceItem(NOT_SELECT_CAMERA_NUMBER);
-            CameraDevices.Items.Add(new CustomComboBoxItem(noDeviceCameraDeviceItem, noDeviceCameraDeviceItem.DisplayName));
-
-            foreach (var videoDevice in allVideoDevices)
-            {
-                // For each outer device the inner loop picks the first back-panel camera. If there
-                // is none, the first device seen is kept. currentCameraDeviceItem is never
-                // cleared, so a choice made in an earlier call persists.
-                foreach (var videoDevice2 in allVideoDevices)
-                {
-                    if (videoDevice2 != null)
-                    {
-                        _captureInitSettings = new Windows.Media.Capture.MediaCaptureInitializationSettings
-                        {
-                            VideoDeviceId = videoDevice2.Id
-                        };
-
-                        Debug.WriteLine("_captureInitSettings: " + _captureInitSettings.VideoDeviceId);
-
-                        if (videoDevice2.EnclosureLocation.Panel == Windows.Devices.Enumeration.Panel.Back)
-                        {
-                            currentCameraDeviceItem = new CameraDeviceItem(videoDevice2);
-                            break;
-                        }
-                        else
-                        {
-                            if (currentCameraDeviceItem == null)
-                            {
-                                currentCameraDeviceItem = new CameraDeviceItem(videoDevice2);
-                            }
-                        }
-                    }
-                }
-
-                // With no video devices the loop body never runs, so nothing here is dereferenced.
-                // With devices, currentCameraDeviceItem is set by this point.
-                Debug.WriteLine("currentCameraDeviceItem: " + currentCameraDeviceItem.Id);
-
-                //Display IXRIFEN Version
-                await GetVersionFromCamera();
-            }
-        }
-
         #endregion Helper functions
 
         private void CameraComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -667,28 +507,6 @@ namespace UVCWindows
         private void Window_Size_Changed(object sender, WindowSizeChangedEventArgs e)
         {
             Calculate_ScrollViewerMenu_Height();
-        }
-
-        private async void Calculate_ScrollViewerMenu_Height()
-        {
-            GeneralTransform sge;
-
-            try
-            {
-                sge = SettingTitleParent.TransformToVisual(this.MainPageParent);
-                // The menu fills what remains below the settings title, less a 16 px margin. For
-                // example, a parent height of 900 with the title at Y = 120 gives 764. If
-                // MainPageParent.Height is unset (NaN), the result is NaN.
-                ScrollViewerMenu.Height = (this.MainPageParent.Height - sge.TransformPoint(new Windows.Foundation.Point(0, 0)).Y) - 16;
-
-
-                //Sync ComboBox
-                await FindCameraDeviceByPanelAsync();
-            }
-            catch (Exception er)
-            {
-                Debug.WriteLine(er.Message);
-            }
         }
 
         private async void Camera_Crop_Button_Clicked(object sender, RoutedEventArgs e)
