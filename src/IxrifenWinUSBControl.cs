@@ -77,8 +77,8 @@ namespace UVCWindows
             var controlType = new UsbControlRequestType();
 
             controlType.ControlTransferType = UsbControlTransferType.Class;
-            controlType.Direction = UsbTransferDirection.DeviceToHost;
-            controlType.Recipient = UsbControlRecipient.Interface;
+            controlType.Direction = UsbTransferDirection.In;
+            controlType.Recipient = UsbControlRecipient.SpecifiedInterface;
             setupPkt.RequestType = controlType;
             setupPkt.Request = IxrifenWinUSBStatics.GET_LEN;
             // The high byte is the unit id and the low byte is the selector, e.g. unit 3, cs 2
@@ -95,8 +95,8 @@ namespace UVCWindows
         {
             var controlType = new UsbControlRequestType();
             controlType.ControlTransferType = UsbControlTransferType.Class;
-            controlType.Direction = UsbTransferDirection.HostToDevice;
-            controlType.Recipient = UsbControlRecipient.Interface;
+            controlType.Direction = UsbTransferDirection.Out;
+            controlType.Recipient = UsbControlRecipient.SpecifiedInterface;
             var setupPkt = new UsbSetupPacket();
             setupPkt.RequestType = controlType;
             setupPkt.Request = IxrifenWinUSBStatics.SET_CUR;
