@@ -1,9 +1,16 @@
 using System;
+using System.Collections.Generic;
+using System.Formats.Tar;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
+using Windows.ApplicationModel;
 using Windows.Devices.Usb;
 using Windows.Security.Cryptography;
 using Windows.Security.Cryptography.Core;
+using Windows.Storage;
 using Windows.Storage.FileProperties;
 using Windows.Storage.Streams;
 
@@ -23,15 +30,28 @@ namespace UVCWindows
         private byte IXRIFEN_XUID_REBOOT = 0x09;
         private UInt32 MaxBufferSize = 1024;    
 
+        /// <summary>
+        /// The control that is open, which Bridge works through: the USB device opens only once.
+        /// </summary>
+        public static IxrifenControl Current { get; private set; }
+
+        /// <summary>
+        /// The crop and auto-crop states that the page shows on its toggle buttons.
+        /// </summary>
+        public bool CropFeatureStatus { get; set; }
+        public bool AutoCropStatus { get; set; }
+
         public IxrifenControl(UsbDevice usbDevice)
         {
             // The number passed here is handed to the WinUSB layer together with the device; every
             // control below goes through this one connection.
             usbControl = new IxrifenWinUSBControl(usbDevice, 19);
+            Current = this;
         }
         public void Dispose()
         {
             usbControl.Dispose();
+            Current = null;
         }
 
         public async Task<IxrifenControlAbstractClass> GetCommon(byte cs, IxrifenControlAbstractClass info)
@@ -216,6 +236,174 @@ namespace UVCWindows
 
             await UpdateFile(hexMd5, fileNum);
             return writeSize;
+        }
+
+        /// <summary>
+        /// 1 when the camera took every byte of the info, else 0.
+        /// </summary>
+        private static ushort Taken(UInt32 written, IxrifenControlAbstractClass info)
+        {
+            return (ushort)(written == info.Len ? 1 : 0);
+        }
+
+        /// <summary>
+        /// Major, Minor, Build and Revision, in that order.
+        /// </summary>
+        private static ushort[] Numbers(Version version)
+        {
+            return new ushort[] { version.Major, version.Minor, version.Build, version.Revision };
+        }
+
+        /// <summary>
+        /// The crop is on when the camera's crop has a width and a height.
+        /// </summary>
+        public async Task GetCropFeatureParameters()
+        {
+            CropInfo info = await GetCrop();
+            CropFeatureStatus = info.w != 0 && info.h != 0;
+        }
+
+        /// <summary>
+        /// Auto crop is on when the camera's mode is not 0.
+        /// </summary>
+        public async Task GetAutoCropParameters()
+        {
+            AutoCropInfo info = await GetAutoCrop();
+            AutoCropStatus = info.mode != 0;
+        }
+
+        public async Task<UInt32> SetCropFeatureParameters(ushort t, ushort rm, ushort w, ushort h, ushort x, ushort y)
+        {
+            return await SetCrop(new CropInfo { x = x, y = y, w = w, h = h, t = t, rm = (byte)rm });
+        }
+
+        public async Task<UInt32> SetAutoCropParameters(ushort t, ushort mode, ushort rm)
+        {
+            return await SetCrop(new AutoCropInfo { mode = (byte)mode, t = t, rm = (byte)rm });
+        }
+
+        /// <summary>
+        /// Writes an all-zero crop. The page calls this without await, so it waits on the thread
+        /// pool, never on the UI thread's context.
+        /// </summary>
+        public ushort ResetCropFeatureParameters()
+        {
+            CropInfo info = new CropInfo();
+            return Taken(Task.Run(() => SetCrop(info)).GetAwaiter().GetResult(), info);
+        }
+
+        /// <summary>
+        /// Writes an all-zero auto crop, waiting as ResetCropFeatureParameters does.
+        /// </summary>
+        public ushort ResetAutoCropParameters()
+        {
+            AutoCropInfo info = new AutoCropInfo();
+            return Taken(Task.Run(() => SetCrop(info)).GetAwaiter().GetResult(), info);
+        }
+
+        /// <summary>
+        /// The switch goes over USB, so the server settings and the file are not used.
+        /// </summary>
+        public async Task<ushort> SetSceneSwitchFile(string protocol, string baseUrl, ushort port, string filePath,
+            string accessToken, ushort relaySet, ushort time, byte mode)
+        {
+            SwitchCameraInfo info = new SwitchCameraInfo { mode = mode, t = time, rm = (byte)relaySet };
+            return Taken(await SetSwitchCamera(info), info);
+        }
+
+        /// <summary>
+        /// Uploads the file over USB, so the server settings are not used. A bare name such as
+        /// "firmware.bin" is in the app's local folder.
+        /// </summary>
+        public async Task<ushort> SetUpdateServer(string protocol, string baseUrl, ushort port, string filePath,
+            string accessToken, byte fileNum)
+        {
+            StorageFile file = Path.IsPathRooted(filePath)
+                ? await StorageFile.GetFileFromPathAsync(filePath)
+                : await ApplicationData.Current.LocalFolder.GetFileAsync(filePath);
+            var basicProperties = await file.GetBasicPropertiesAsync();
+            UInt32 written = await Upload(fileNum, file);
+            return written == basicProperties.Size ? WebServerControl.ERR_OK : WebServerControl.ERR_HTTP_COMMUNICATION;
+        }
+
+        /// <summary>
+        /// Writes the camera's versions to Versions.txt in the app's local folder.
+        /// </summary>
+        public async Task WriteVersionFile()
+        {
+            VersionInfo info = await GetVersion();
+            StorageFile versionFile = await ApplicationData.Current.LocalFolder.CreateFileAsync("Versions.txt",
+                CreationCollisionOption.ReplaceExisting);
+            await FileIO.WriteTextAsync(versionFile, info.ToString());
+        }
+
+        /// <summary>
+        /// Packs Versions.txt and the files of the package's UbuntuConfig folder into firmware.bin,
+        /// a tgz in the app's local folder. 1 when it is written, 0 on failure.
+        /// </summary>
+        public int MakeFirmwareFile()
+        {
+            string localFolder = ApplicationData.Current.LocalFolder.Path;
+            string configFolder = Path.Combine(Package.Current.InstalledLocation.Path, "UbuntuConfig");
+            try
+            {
+                using (FileStream output = File.Create(Path.Combine(localFolder, "firmware.bin")))
+                using (GZipStream gzip = new GZipStream(output, CompressionLevel.Optimal))
+                using (TarWriter tar = new TarWriter(gzip))
+                {
+                    tar.WriteEntry(Path.Combine(localFolder, "Versions.txt"), "Versions.txt");
+                    foreach (string path in Directory.GetFiles(configFolder))
+                        tar.WriteEntry(path, Path.GetFileName(path));
+                }
+                return 1;
+            }
+            catch (Exception)
+            {
+                return 0;
+            }
+        }
+
+        /// <summary>
+        /// The hardware version as ASCII text and the firmware version's four numbers as bytes,
+        /// under the page's offset keys. The page calls this without await, so it waits on the
+        /// thread pool.
+        /// </summary>
+        public Dictionary<int, byte[]> GetVersionFromDevice(VersionType type)
+        {
+            VersionInfo info = Task.Run(() => GetVersion()).GetAwaiter().GetResult();
+            return new Dictionary<int, byte[]>
+            {
+                { MainPage.Version_Battery_Manufacture_Offset, Encoding.ASCII.GetBytes(info.Hardware.ToString()) },
+                { MainPage.Version_Live_Use_Offset, Numbers(info.Firmware).Select(n => (byte)n).ToArray() }
+            };
+        }
+
+        public async Task<ushort[]> ReadAp1ConfigVersion()
+        {
+            return Numbers((await GetVersion()).Config);
+        }
+
+        /// <summary>
+        /// The application version as four bytes with Minor and Build in the high nibble, as the
+        /// page decodes them.
+        /// </summary>
+        public async Task<byte[]> ReadAp0AppVersion()
+        {
+            Version application = (await GetVersion()).Application;
+            return new byte[] { (byte)application.Major, (byte)(application.Minor << 4),
+                (byte)(application.Build << 4), (byte)application.Revision };
+        }
+
+        public async Task<Dictionary<string, ushort[]>> ReadAp0WinUsbConfigVersionAsync()
+        {
+            VersionInfo info = await GetVersion();
+            return new Dictionary<string, ushort[]>
+            {
+                { "WinUSB_Server", Numbers(info.WinUSB) },
+                { "ConfigServer", Numbers(info.Config) },
+                { "InitdServer", Numbers(info.Initd) },
+                { "AppServer", Numbers(info.Application) }
+            };
         }
     }
 }

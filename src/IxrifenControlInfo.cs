@@ -100,7 +100,7 @@ namespace UVCWindows
     /// <summary>
     /// Four ushorts in the order Major, Minor, Build, Revision, each two bytes, 8 bytes in all.
     /// </summary>
-    class Version : IxrifenControlAbstractClass
+    class Version : IxrifenControlAbstractClass, System.IComparable<Version>
     {
         public ushort Major { get; set; }
         public ushort Minor { get; set; }
@@ -108,6 +108,45 @@ namespace UVCWindows
         public ushort Revision { get; set; }
         public override ushort Len { get => 8; }
         public override string Name { get => "Version"; }
+
+        public Version() {
+        }
+
+        public Version(ushort major, ushort minor, ushort build, ushort revision) {
+            Major = major;
+            Minor = minor;
+            Build = build;
+            Revision = revision;
+        }
+
+        /// <summary>
+        /// Compares Major first, then Minor, Build and Revision, so 0.0.1.0 is later than 0.0.0.700.
+        /// </summary>
+        public int CompareTo(Version other) {
+            ulong key = (ulong)Major << 48 | (ulong)Minor << 32 | (ulong)Build << 16 | Revision;
+            ulong otherKey = (ulong)other.Major << 48 | (ulong)other.Minor << 32 | (ulong)other.Build << 16 | other.Revision;
+            return key.CompareTo(otherKey);
+        }
+
+        /// <summary>
+        /// The same rule as FromString, but a string it rejects gives false and a null version
+        /// instead of an exception.
+        /// </summary>
+        public static bool TryParse(string version, out Version result) {
+            result = null;
+            var breakdown = version.Split('.');
+            var parts = new ushort[4];
+            if (breakdown.Length != 4) {
+                return false;
+            }
+            for (int i = 0; i < 4; ++i) {
+                if (!ushort.TryParse(breakdown[i], out parts[i])) {
+                    return false;
+                }
+            }
+            result = new Version(parts[0], parts[1], parts[2], parts[3]);
+            return true;
+        }
 
         public override void FillToBytes(byte[] bytes, uint offset) {
             DataHelper.leUInt16ToByteArr(Major, bytes, offset + 0 * sizeof(ushort));

@@ -1,0 +1,10 @@
+namespace UVCWindows
+{
+    /// <summary>
+    /// Which versions GetVersionFromDevice reads.
+    /// </summary>
+    enum VersionType
+    {
+        All
+    }
+}
