@@ -112,8 +112,8 @@ namespace UVCWindows
             {
                 // Version.Parse throws on text that is not a version, including the empty text
                 // shown before versions are loaded.
-                var latestAppVer = Version.Parse($"{ApplicationVersionText.Text}");
-                if (latestAppVer >= new Version(0, 0, 0, 700))
+                var latestAppVer = System.Version.Parse($"{ApplicationVersionText.Text}");
+                if (latestAppVer >= new System.Version(0, 0, 0, 700))
                 {
                     /// Do Camera Fallback Depends on User selection Before Reboot.
                     await Bridge.XUVC_MultiFall_Bridge(FallbackComboBox.SelectedIndex);
@@ -132,7 +132,7 @@ namespace UVCWindows
         private void NumberDigitOnly_PreviewKeyDown(object sender, KeyRoutedEventArgs e)
         {
             //Disable keyboard input without 0-9.
-            if ((e.Key < VirtualKey.D0 || e.Key > VirtualKey.D9) && (e.Key < VirtualKey.NumberPad0 || e.Key > VirtualKey.NumberPad9) &&
+            if ((e.Key < VirtualKey.Number0 || e.Key > VirtualKey.Number9) && (e.Key < VirtualKey.NumberPad0 || e.Key > VirtualKey.NumberPad9) &&
                 e.Key != VirtualKey.Back)
                 e.Handled = true;
         }
@@ -243,6 +243,8 @@ namespace UVCWindows
             ChooseFileButton.Click += CustomFile_ChooseFile_Button_Clicked;
 
             UpdateComboBox = new ComboBox();
+            foreach (string fileType in Enum.GetNames(typeof(FileType)))
+                UpdateComboBox.Items.Add(fileType);
 
             UpdateButton = new Button { Content = "Update" };
             UpdateButton.Click += Update_Button_Clicked;

@@ -236,17 +236,17 @@ namespace UVCWindows
             /// </summary>
             private async void DeviceWatcher_Added(DeviceWatcher sender, DeviceInformation args)
             {
-                await mainPage._cameraDeviceWatcher_Added(sender, args);
+                OnDeviceAdded(sender, args);
             }
 
             private async void DeviceWatcher_Removed(DeviceWatcher sender, DeviceInformationUpdate args)
             {
-                await mainPage._cameraDeviceWatcher_Removed(sender, args);
+                OnDeviceRemoved(sender, args);
             }
 
             private async void DeviceWatcher_Updated(DeviceWatcher sender, DeviceInformationUpdate args)
             {
-                await mainPage._cameraDeviceWatcher_Updated(sender, args);
+                OnDeviceUpdated(sender, args);
             }
         }
 

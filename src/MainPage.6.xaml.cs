@@ -30,11 +30,6 @@ namespace UVCWindows
 
         private async Task RegisterListeners()
         {
-            // StatusBar exists only on some device families, so it is hidden only where the type
-            // is present.
-            if (ApiInformation.IsTypePresent("Windows.UI.ViewManagement.StatusBar"))
-                await StatusBar.GetForCurrentView().HideAsync();
-
             RegisterEventHandlers();
 
             cameraDeviceWatcher = new CameraDeviceWatcher(this);
@@ -48,9 +43,6 @@ namespace UVCWindows
             cameraDeviceWatcher = null;
 
             UnregisterEventHandlers();
-
-            if (ApiInformation.IsTypePresent("Windows.UI.ViewManagement.StatusBar"))
-                await StatusBar.GetForCurrentView().ShowAsync();
         }
 
         private async Task FindCameraDeviceByPanelAsync()
@@ -63,9 +55,9 @@ namespace UVCWindows
                 bool isExist = true;
                 foreach (DeviceInformation device in allVideoDevices)
                 {
-                    // isExist stays true only when no enumerated video device equals the current
-                    // camera, that is, when it has gone away.
-                    if (currentCameraDeviceItem.CameraDevice.Equals(device))
+                    // isExist stays true only when no enumerated video device has the current
+                    // camera's Id, that is, when it has gone away.
+                    if (currentCameraDeviceItem.CameraDevice.Id == device.Id)
                     {
                         isExist = false;
                         break;
@@ -88,6 +80,9 @@ namespace UVCWindows
             await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
             {
                 CameraDevices.Items.Clear();
+
+                // The no-device item is always added first, at index 0, before every real device.
+                CameraDevices.Items.Add(noDeviceCameraDeviceItem);
 
                 foreach (DeviceInformation device in allVideoDevices)
                 {
@@ -116,9 +111,6 @@ namespace UVCWindows
                     noDeviceItem.IsEnabled = false;
                     noDeviceItem.IsSelected = true;
                 }
-
-                // The no-device item is always added last, after every real device.
-                CameraDevices.Items.Add(noDeviceItem);
             });
         }
 

@@ -67,6 +67,32 @@ namespace UVCWindows
 
         StorageFile file;
 
+        private bool _isCustomCamera;
+
+        // Update-server settings that SetupUiAsync and Reset put back
+        private const string WEB_SERVICE_DEFAULT_PROTOCOL = "http";
+        private const string WEB_SERVICE_DEFAULT_HOST = "localhost";
+        private const ushort WEB_SERVICE_DEFAULT_PORT = 80;
+        private const string WEB_SERVICE_DEFAULT_ACCESS_TOKEN = "";
+
+        // Keys of GetVersionFromDevice: the offsets of the Hardware and Firmware slots in VersionInfo
+        internal const int Version_Battery_Manufacture_Offset = 0;
+        internal const int Version_Live_Use_Offset = 8;
+
+        public MainPage()
+        {
+            InitializeComponent();
+
+            // The no-device item is the current camera until a camera is chosen.
+            noDeviceCameraDeviceItem = new CameraDeviceItem(this, null);
+            currentCameraDeviceItem = noDeviceCameraDeviceItem;
+
+            Loaded += Page_Loaded;
+            SizeChanged += Page_SizeChanged;
+            Application.Current.Suspending += OnSuspending;
+            Application.Current.Resuming += OnResuming;
+        }
+
         private async void Application_Suspending(object sender, SuspendingEventArgs e)
         {
             // Handle global application events only if this page is active
@@ -104,7 +130,8 @@ namespace UVCWindows
 
             // Creation is guarded by the null check, so repeated calls from Page_Loaded, resume or
             // the error path are no-ops until cleanup has disposed and nulled _mediaCapture.
-            if (_mediaCapture == null)
+            // Nothing is created while the no-device item is chosen.
+            if (_mediaCapture == null && currentCameraDeviceItem.CameraDevice != null)
             { // Create MediaCapture and its settings
                 _mediaCapture = new MediaCapture();
 
@@ -113,7 +140,7 @@ namespace UVCWindows
 
                 var settings = new MediaCaptureInitializationSettings
                 {
-                    VideoDeviceId = currentCameraDeviceItem.Id,
+                    VideoDeviceId = currentCameraDeviceItem.CameraDevice.Id,
                     StreamingCaptureMode = StreamingCaptureMode.Video
                 };
 
@@ -131,10 +158,14 @@ namespace UVCWindows
                     Debug.WriteLine(ex.StackTrace);
                 }
 
+                // The preview starts before the format list is built.
+                await StartPreviewAsync();
+                await InitializeCameraUIAsync();
+
                 // Versions are read before the crop parameters, and this call shares the same
                 // ixrifenControl. If ixrifenControl is null, both are skipped and the controls below are
                 // disabled and zeroed.
-                await GetVersionFromCamera();
+                await EnableCameraControl();
 
                 if (ixrifenControl != null)
                 {
@@ -240,6 +271,8 @@ namespace UVCWindows
             updateServerBaseUrl = null;
             updateServerAccessToken = null;
             checkVersionTimer = null;
+
+            await UnregisterListeners();
         }
 
         private async Task CleanupCameraAsync()
@@ -263,19 +296,12 @@ namespace UVCWindows
 
                 _isPreviewing = false;
 
-                // The IXRIFEN control is disposed while _mediaCapture is still set, because
-                // DisableCameraControl only acts when _mediaCapture is non-null. Nulling
-                // _mediaCapture first would leave ixrifenControl open.
+                // The formats are cleared, the controls disabled and the IXRIFEN control disposed
+                // before MediaCapture is disposed. The server settings and the device watcher stay,
+                // so a camera switch keeps them.
                 await CleanupCameraUIAsync();
-                await CleanupUiAsync();
-
-                // The watcher is stopped before MediaCapture is disposed, and nulled so that a
-                // later cleanup does not stop it again.
-                if (cameraDeviceWatcher != null)
-                {
-                    cameraDeviceWatcher.Stop();
-                    cameraDeviceWatcher = null;
-                }
+                await DisableCameraControl();
+                Disable_Ixrifen_Control();
 
                 if (_mediaCapture != null)
                 {
@@ -422,14 +448,7 @@ namespace UVCWindows
 
             // Any previous ixrifenControl is replaced without being disposed here, so callers should
             // disable before enabling again.
-            ixrifenControl = new IxrifenControl(deviceId);
-            var gc = await ixrifenControl.InitializeAsync();
-
-            // The handler is empty, so client changes are accepted but do not update the UI.
-            gc.AddDeviceClientsChanged(delegate (IxrifenControl s, Object o)
-            {
-                // device client may be added or updated if changed.
-            });
+            await InitializeIxrifenControl(deviceId);
         }
 
         private void Disable_Ixrifen_Control()
@@ -449,6 +468,19 @@ namespace UVCWindows
             updateServerAccessToken = WEB_SERVICE_DEFAULT_ACCESS_TOKEN;
 
             UpdateUi();
+
+            await RegisterListeners();
+        }
+
+        /// <summary>
+        /// Puts the update-server settings back to their defaults.
+        /// </summary>
+        private void Reset(object sender, RoutedEventArgs e)
+        {
+            updateServerProtocol = WEB_SERVICE_DEFAULT_PROTOCOL;
+            updateServerBaseUrl = WEB_SERVICE_DEFAULT_HOST;
+            updateServerPort = WEB_SERVICE_DEFAULT_PORT;
+            updateServerAccessToken = WEB_SERVICE_DEFAULT_ACCESS_TOKEN;
         }
 
         private void UpdateUi()
@@ -459,8 +491,13 @@ namespace UVCWindows
         private void RegisterEventHandlers()
         {
             // This subscription is the only route by which later transport-control changes re-run
-            // InitializeCameraUIAsync.
-            _systemMediaControls.PropertyChanged += SystemMediaControls_PropertyChanged;
+            // the camera's cleanup or initialization.
+            _systemMediaControls.PropertyChanged += OnForegroundActivated;
+        }
+
+        private void UnregisterEventHandlers()
+        {
+            _systemMediaControls.PropertyChanged -= OnForegroundActivated;
         }
         #endregion
 
