@@ -485,6 +485,11 @@ namespace UVCWindows
 
         private void UpdateUi()
         {
+            // The control-device settings follow whether an IXRIFEN control is open.
+            if (ixrifenControl != null)
+                Enable_All_ComboBoxItem();
+            else
+                Disable_All_ComboBoxItem();
         }
 
         #region register eventhandler
