@@ -123,10 +123,10 @@ namespace UVCWindows
         /// Compares Major first, then Minor, Build and Revision, so 0.0.1.0 is later than 0.0.0.700.
         /// </summary>
         public int CompareTo(Version other) {
-            ulong key = (ulong)Major << 48 | (ulong)Minor << 32 | (ulong)Build << 16 | Revision;
-            ulong otherKey = (ulong)other.Major << 48 | (ulong)other.Minor << 32 | (ulong)other.Build << 16 | other.Revision;
-            return key.CompareTo(otherKey);
+            return OrderKey.CompareTo(other.OrderKey);
         }
+
+        private ulong OrderKey { get => (ulong)Major << 48 | (ulong)Minor << 32 | (ulong)Build << 16 | Revision; }
 
         /// <summary>
         /// The same rule as FromString, but a string it rejects gives false and a null version
