@@ -766,6 +766,7 @@ namespace UVCWindows
                     }
 
                     //switch camera
+                    await CleanupCameraAsync();
                     CameraDevices.SelectedIndex = 0;
                     CameraDevices.SelectedIndex = 1;
                 }
