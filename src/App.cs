@@ -1,13 +1,16 @@
+using System;
 using Windows.ApplicationModel.Activation;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
+using Windows.UI.Xaml.Markup;
 
 namespace UVCWindows
 {
     /// <summary>
-    /// The application: shows MainPage in the window's frame.
+    /// The application: shows MainPage in the window's frame. The page is built in code, so
+    /// App gives the frame its XAML type information.
     /// </summary>
-    sealed class App : Application
+    sealed partial class App : Application, IXamlMetadataProvider
     {
         static void Main(string[] args)
         {
@@ -20,6 +23,21 @@ namespace UVCWindows
             Window.Current.Content = rootFrame;
             rootFrame.Navigate(typeof(MainPage), e.Arguments);
             Window.Current.Activate();
+        }
+
+        public IXamlType GetXamlType(Type type)
+        {
+            return type == typeof(MainPage) ? new PageXamlType(type) : null;
+        }
+
+        public IXamlType GetXamlType(string fullName)
+        {
+            return fullName == typeof(MainPage).FullName ? new PageXamlType(typeof(MainPage)) : null;
+        }
+
+        public XmlnsDefinition[] GetXmlnsDefinitions()
+        {
+            return new XmlnsDefinition[0];
         }
     }
 }
