@@ -99,9 +99,10 @@ namespace UVCWindows
                     int index_4 = Id.IndexOf("{", index_3 + 1);
                     if (index_4 < 0) return;
                     // LastIndexOf is applied only to the text before "{", so any "&" inside the
-                    // braces is never used.
+                    // braces is never used. An instance part with no "&", such as a plain serial
+                    // number, is taken whole, up to the "#" before "{".
                     int index_5 = Id.Substring(0, index_4).LastIndexOf("&");
-                    if (index_5 < 0) return;
+                    if (index_5 < index_3) index_5 = index_4 - 1;
                     CustomId = Id.Substring(index_3 + 1, index_5 - index_3 - 1);
                 }
                 /// <summary>
