@@ -110,10 +110,10 @@ namespace UVCWindows
         {
             if (await Bridge.XUVC_Init_Bridge())
             {
-                // Version.Parse throws on text that is not a version, including the empty text
-                // shown before versions are loaded.
-                var latestAppVer = System.Version.Parse($"{ApplicationVersionText.Text}");
-                if (latestAppVer >= new System.Version(0, 0, 0, 700))
+                // Text that is not a version, such as "Unknown" before the versions are read,
+                // skips the fallback, and the camera is only rebooted.
+                if (System.Version.TryParse($"{ApplicationVersionText.Text}", out var latestAppVer) &&
+                    latestAppVer >= new System.Version(0, 0, 0, 700))
                 {
                     /// Do Camera Fallback Depends on User selection Before Reboot.
                     await Bridge.XUVC_MultiFall_Bridge(FallbackComboBox.SelectedIndex);
