@@ -122,7 +122,7 @@ namespace UVCWindows
             /// settings for the first one whose id matches the camera. If none matches, the
             /// settings are disabled.
             /// </summary>
-            private async Task TryGet_Ixrifen_Control_Device()
+            internal async Task TryGet_Ixrifen_Control_Device()
             {
                 uint vendorId = 0xA689;
                 uint productId = 0x0001;

@@ -147,15 +147,19 @@ namespace UVCWindows
                 // Initialize MediaCapture
                 try
                 {
-                    // A failure here is only logged. The steps below still run and _isInitialized
-                    // still becomes true, so the later preview start can hit an uninitialized
-                    // MediaCapture.
+                    // On a failure, such as a busy device or denied access, the capture and the
+                    // control are released and nothing below runs, so a later call can try again.
                     await _mediaCapture.InitializeAsync(settings);
                     Debug.WriteLine("settings _mediaCapture");
                 }
                 catch (Exception ex)
                 {
                     Debug.WriteLine(ex.StackTrace);
+                    _mediaCapture.Failed -= MediaCapture_Failed;
+                    _mediaCapture.Dispose();
+                    _mediaCapture = null;
+                    Disable_Ixrifen_Control();
+                    return;
                 }
 
                 // The preview starts before the format list is built.
@@ -164,7 +168,10 @@ namespace UVCWindows
 
                 // Versions are read before the crop parameters, and this call shares the same
                 // ixrifenControl. If ixrifenControl is null, both are skipped and the controls below are
-                // disabled and zeroed.
+                // disabled and zeroed. A control that a cleanup released, on resume or unmute, is
+                // looked up again first.
+                if (ixrifenControl == null)
+                    await currentCameraDeviceItem.TryGet_Ixrifen_Control_Device();
                 await EnableCameraControl();
 
                 if (ixrifenControl != null)
@@ -241,8 +248,7 @@ namespace UVCWindows
                     CropInfoY.Text = "0";
                 }
 
-                // This is set even when InitializeAsync threw. CleanupCameraAsync relies on this
-                // flag to decide whether to dispose.
+                // CleanupCameraAsync relies on this flag to decide whether to dispose.
                 _isInitialized = true;
             }
         }
@@ -296,9 +302,11 @@ namespace UVCWindows
 
                 _isPreviewing = false;
 
-                // The formats are cleared, the controls disabled and the IXRIFEN control disposed
-                // before MediaCapture is disposed. The server settings and the device watcher stay,
-                // so a camera switch keeps them.
+                // The preview is detached and the display request released, the formats are
+                // cleared, the controls disabled and the IXRIFEN control disposed before
+                // MediaCapture is disposed. The server settings and the device watcher stay, so a
+                // camera switch keeps them.
+                await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, ReleasePreview);
                 await CleanupCameraUIAsync();
                 await DisableCameraControl();
                 Disable_Ixrifen_Control();
@@ -307,6 +315,8 @@ namespace UVCWindows
                 {
                     // Disposal releases the camera so another app or a later InitializeCameraAsync
                     // can open it. Nulling it lets InitializeCameraAsync create a fresh instance.
+                    // Failed is detached first, so the old capture cannot clean up a new one.
+                    _mediaCapture.Failed -= MediaCapture_Failed;
                     _mediaCapture.Dispose();
                     _mediaCapture = null;
                 }
