@@ -197,22 +197,31 @@ namespace UVCWindows
         private async Task<Version> GetVersionFromServer(string getType)
         {
             string ans = "0.0.0.0";
-            switch (getType)
+            // A query that fails, such as with no camera control open, counts as an answer that is
+            // not a version.
+            try
             {
-                case "application":
-                    ans = await Bridge.XUVC_Query_UVC_Version(1);
-                    break;
-                case "initrd":
-                    ans = await Bridge.XUVC_Query_UVC_Version(2);
-                    break;
-                case "config":
-                    ans = await Bridge.XUVC_Query_UVC_Version(3);
-                    break;
-                case "winusb":
-                    ans = await Bridge.XUVC_Query_UVC_Version(4);
-                    break;
-                default:
-                    break;
+                switch (getType)
+                {
+                    case "application":
+                        ans = await Bridge.XUVC_Query_UVC_Version(1);
+                        break;
+                    case "initrd":
+                        ans = await Bridge.XUVC_Query_UVC_Version(2);
+                        break;
+                    case "config":
+                        ans = await Bridge.XUVC_Query_UVC_Version(3);
+                        break;
+                    case "winusb":
+                        ans = await Bridge.XUVC_Query_UVC_Version(4);
+                        break;
+                    default:
+                        break;
+                }
+            }
+            catch (Exception)
+            {
+                ans = null;
             }
             System.Diagnostics.Debug.WriteLine($"Data from server: {ans}");
             if (ans == null || !Version.TryParse($"{ans}", out Version queryVer))

@@ -27,7 +27,7 @@ namespace UVCWindows
 			Version winusbVersion = null;
 
 			applicationVersion = await GetVersionFromServer("application");
-			initdVersion = await GetVersionFromServer("initd");
+			initdVersion = await GetVersionFromServer("initrd");
 			configVersion = await GetVersionFromServer("config");
 			winusbVersion = await GetVersionFromServer("winusb");
 
