@@ -14,6 +14,7 @@ using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Input;
+using Windows.UI.Popups;
 using Windows.Networking.Sockets;
 using Windows.Data.Xml.Dom;
 using System.Net.Http;
@@ -104,7 +105,14 @@ namespace UVCWindows
             // The combo box index is cast straight to the upload selector, so item order in
             // FallbackComboBox ("Firmware" then "HardwareSpec") must match the 0/1 meaning in
             // UploadServerFile.
-            await UploadServerFile((byte)FallbackComboBox.SelectedIndex);
+            try
+            {
+                await UploadServerFile((byte)FallbackComboBox.SelectedIndex);
+            }
+            catch (Exception er)
+            {
+                await new MessageDialog(er.Message).ShowAsync();
+            }
         }
         private async void Camera_System_Reboot_Button_Clicked(object sender, RoutedEventArgs e)
         {

@@ -8,6 +8,7 @@ using Windows.Foundation.Metadata;
 using Windows.Storage.Pickers;
 using Windows.UI;
 using Windows.UI.Core;
+using Windows.UI.Popups;
 using Windows.UI.ViewManagement;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
@@ -195,14 +196,16 @@ namespace UVCWindows
                 else
                     await UploadServerFile(index);
 
-                // The button comes back only when the upload returned without throwing. The
-                // version is then re-read from the camera.
+                // The button comes back when the upload returned without throwing, and the
+                // version is then re-read from the camera; a failure is shown and brings it back too.
                 UpdateButton.IsEnabled = true;
 
                 await GetVersionFromCamera();
             }
-            catch (Exception)
+            catch (Exception er)
             {
+                UpdateButton.IsEnabled = true;
+                await new MessageDialog(er.Message).ShowAsync();
             }
         }
     }

@@ -836,7 +836,6 @@ namespace UVCWindows
                     }
 
                     // These controls are disabled for the whole update and re-enabled at the end.
-                    // If an exception is thrown they stay disabled.
                     FallbackComboBox.IsEnabled = false;
                     FallbackButton.IsEnabled = false;
                     ChooseFileButton.IsEnabled = false;
@@ -846,126 +845,135 @@ namespace UVCWindows
                     //Read Version
                     await GetVersionFromCamera();
 
-                    // SelectedIndex must match the FileType order. A value of -1 or any index
-                    // without a case leaves nError at 0. HTTP_SERVER only logs.
-                    switch ((FileType)UpdateComboBox.SelectedIndex)
+                    // A device or file error during the update is reported as a communication
+                    // error, and the controls below come back.
+                    try
                     {
-                        case FileType.HTTP_SERVER:
+                        // SelectedIndex must match the FileType order. A value of -1 or any index
+                        // without a case leaves nError at 0. HTTP_SERVER only logs.
+                        switch ((FileType)UpdateComboBox.SelectedIndex)
+                        {
+                            case FileType.HTTP_SERVER:
 
-                            Debug.WriteLine("FileType.HTTP_SERVER");
-                            break;
+                                Debug.WriteLine("FileType.HTTP_SERVER");
+                                break;
 
-                        case FileType.INIT:
+                            case FileType.INIT:
 
-                            Debug.WriteLine("FileType.INIT");
+                                Debug.WriteLine("FileType.INIT");
 
-                            //ap0_init.tgz
-                            nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
-                                    updateServerPort, file.Path, updateServerAccessToken, 4);
+                                //ap0_init.tgz
+                                nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
+                                        updateServerPort, file.Path, updateServerAccessToken, 4);
 
-                            Debug.WriteLine("ERROR: " + nError);
-                            break;
+                                Debug.WriteLine("ERROR: " + nError);
+                                break;
 
-                        case FileType.SW_INIT:
+                            case FileType.SW_INIT:
 
-                            Debug.WriteLine("FileType.SW_INIT");
+                                Debug.WriteLine("FileType.SW_INIT");
 
-                            //ap0_sw_init.tgz
-                            nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
-                                updateServerPort, file.Path, updateServerAccessToken, 5);
+                                //ap0_sw_init.tgz
+                                nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
+                                    updateServerPort, file.Path, updateServerAccessToken, 5);
 
-                            Debug.WriteLine("ERROR: " + nError);
-                            break;
+                                Debug.WriteLine("ERROR: " + nError);
+                                break;
 
-                        case FileType.APPLICATION:
+                            case FileType.APPLICATION:
 
-                            Debug.WriteLine("FileType.APPLICATION");
+                                Debug.WriteLine("FileType.APPLICATION");
 
-                            //ap0_app.tgz
-                            nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
-                                    updateServerPort, file.Path, updateServerAccessToken, 7);
+                                //ap0_app.tgz
+                                nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
+                                        updateServerPort, file.Path, updateServerAccessToken, 7);
 
-                            Debug.WriteLine("ERROR: " + nError);
-                            break;
+                                Debug.WriteLine("ERROR: " + nError);
+                                break;
 
-                        case FileType.CONFIG:
+                            case FileType.CONFIG:
 
-                            Debug.WriteLine("FileType.CONFIG");
+                                Debug.WriteLine("FileType.CONFIG");
 
-                            //ap1_config.tgz
-                            nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
-                                   updateServerPort, file.Path, updateServerAccessToken, 3);
+                                //ap1_config.tgz
+                                nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
+                                       updateServerPort, file.Path, updateServerAccessToken, 3);
 
-                            Debug.WriteLine("ERROR: " + nError);
-                            break;
+                                Debug.WriteLine("ERROR: " + nError);
+                                break;
 
-                        case FileType.WIN_USB:
+                            case FileType.WIN_USB:
 
-                            Debug.WriteLine("FileType.WIN_USB");
+                                Debug.WriteLine("FileType.WIN_USB");
 
-                            //ap0_winUsb.tgz
-                            nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
-                                    updateServerPort, file.Path, updateServerAccessToken, 8);
+                                //ap0_winUsb.tgz
+                                nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
+                                        updateServerPort, file.Path, updateServerAccessToken, 8);
 
-                            Debug.WriteLine("ERROR: " + nError);
-                            break;
+                                Debug.WriteLine("ERROR: " + nError);
+                                break;
 
-                        case FileType.SW_APPLICATION:
+                            case FileType.SW_APPLICATION:
 
-                            Debug.WriteLine("FileType.SW_APPLICATION");
+                                Debug.WriteLine("FileType.SW_APPLICATION");
 
-                            //ap0_sw_app.tgz
-                            nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
-                                updateServerPort, file.Path, updateServerAccessToken, 9);
+                                //ap0_sw_app.tgz
+                                nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
+                                    updateServerPort, file.Path, updateServerAccessToken, 9);
 
-                            Debug.WriteLine("ERROR: " + nError);
-                            break;
+                                Debug.WriteLine("ERROR: " + nError);
+                                break;
 
-                        case FileType.ALL_COMPONENT:
+                            case FileType.ALL_COMPONENT:
 
-                            //Write Versions.txt File
-                            await ixrifenControl.WriteVersionFile();
+                                //Write Versions.txt File
+                                await ixrifenControl.WriteVersionFile();
 
-                            //Make firmware.bin
-                            switch (ixrifenControl.MakeFirmwareFile())
-                            {
-                                case 0:
+                                //Make firmware.bin
+                                switch (ixrifenControl.MakeFirmwareFile())
+                                {
+                                    case 0:
 
-                                    nError = WebServerControl.ERR_TGZ_COMPRESSION;
-                                    break;
+                                        nError = WebServerControl.ERR_TGZ_COMPRESSION;
+                                        break;
 
-                                default:
+                                    default:
 
-                                    nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
-                                        updateServerPort, "firmware.bin", updateServerAccessToken, 0);
+                                        nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
+                                            updateServerPort, "firmware.bin", updateServerAccessToken, 0);
                                     
-                                    break;
-                            }
+                                        break;
+                                }
 
-                            Debug.WriteLine("ERROR: " + nError);
-                            break;
+                                Debug.WriteLine("ERROR: " + nError);
+                                break;
 
-                        case FileType.FIRMWARE:
+                            case FileType.FIRMWARE:
 
-                            Debug.WriteLine("FileType.FIRMWARE");
+                                Debug.WriteLine("FileType.FIRMWARE");
 
-                            //firware.bin
-                            nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
-                                updateServerPort, file.Path, updateServerAccessToken, 0);
+                                //firware.bin
+                                nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
+                                    updateServerPort, file.Path, updateServerAccessToken, 0);
 
-                            Debug.WriteLine("ERROR: " + nError);
-                            break;
+                                Debug.WriteLine("ERROR: " + nError);
+                                break;
 
-                        case FileType.FIRMWARE_RECOVER:
+                            case FileType.FIRMWARE_RECOVER:
 
-                            Debug.WriteLine("FileType.FIRMWARE_RECOVER");
+                                Debug.WriteLine("FileType.FIRMWARE_RECOVER");
 
-                            //firware_recover.bin
-                            nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
-                                updateServerPort, file.Path, updateServerAccessToken, 10);
+                                //firware_recover.bin
+                                nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl,
+                                    updateServerPort, file.Path, updateServerAccessToken, 10);
 
-                            Debug.WriteLine("ERROR: " + nError);
-                            break;
+                                Debug.WriteLine("ERROR: " + nError);
+                                break;
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        nError = WebServerControl.ERR_HTTP_COMMUNICATION;
                     }
 
                     ushort _error = nError;
