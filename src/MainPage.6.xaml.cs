@@ -136,23 +136,37 @@ namespace UVCWindows
             CropInfo cropInfo = new CropInfo();
             // Each field must parse within its type's range (0..65535 for ushort, 0..255 for
             // byte). An empty or out-of-range box throws, and nothing is sent.
-            cropInfo.x = ushort.Parse(CropInfoX.Text);
-            cropInfo.y = ushort.Parse(CropInfoY.Text);
-            cropInfo.w = ushort.Parse(CropInfoWidth.Text);
-            cropInfo.h = ushort.Parse(CropInfoHeight.Text);
-            cropInfo.t = ushort.Parse(CropInfoTime.Text);
-            cropInfo.r = ushort.Parse(CropInfoRelayTimes.Text);
-            cropInfo.rm = byte.Parse(CropInfoRelaySet.Text);
+            try
+            {
+                cropInfo.x = ushort.Parse(CropInfoX.Text);
+                cropInfo.y = ushort.Parse(CropInfoY.Text);
+                cropInfo.w = ushort.Parse(CropInfoWidth.Text);
+                cropInfo.h = ushort.Parse(CropInfoHeight.Text);
+                cropInfo.t = ushort.Parse(CropInfoTime.Text);
+                cropInfo.r = ushort.Parse(CropInfoRelayTimes.Text);
+                cropInfo.rm = byte.Parse(CropInfoRelaySet.Text);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                return;
+            }
             await ixrifenControl.SetCrop(cropInfo);
         }
 
         private async void AutoCropSetClick(object sender, RoutedEventArgs e)
         {
             AutoCropInfo autoCropInfo = new AutoCropInfo();
-            autoCropInfo.mode = byte.Parse(AutoCropInfoMode.Text);
-            autoCropInfo.t = ushort.Parse(AutoCropInfoTime.Text);
-            autoCropInfo.r = ushort.Parse(AutoCropInfoRelayTimes.Text);
-            autoCropInfo.rm = byte.Parse(AutoCropInfoRelaySet.Text);
+            try
+            {
+                autoCropInfo.mode = byte.Parse(AutoCropInfoMode.Text);
+                autoCropInfo.t = ushort.Parse(AutoCropInfoTime.Text);
+                autoCropInfo.r = ushort.Parse(AutoCropInfoRelayTimes.Text);
+                autoCropInfo.rm = byte.Parse(AutoCropInfoRelaySet.Text);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                return;
+            }
             await ixrifenControl.SetCrop(autoCropInfo);
         }
 
@@ -166,9 +180,16 @@ namespace UVCWindows
             else
                 info.mode = 0;
 
-            info.t = ushort.Parse(SwitchCameraInfoTime.Text);
-            info.r = ushort.Parse(SwitchCameraInfoRelayTimes.Text);
-            info.rm = byte.Parse(SwitchCameraInfoRelaySet.Text);
+            try
+            {
+                info.t = ushort.Parse(SwitchCameraInfoTime.Text);
+                info.r = ushort.Parse(SwitchCameraInfoRelayTimes.Text);
+                info.rm = byte.Parse(SwitchCameraInfoRelaySet.Text);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                return;
+            }
             await ixrifenControl.SetSwitchCamera(info);
         }
 

@@ -565,96 +565,105 @@ namespace UVCWindows
         {
             if (ixrifenControl != null)
             {
-                // The button toggles. When the status is off it validates and sets the crop. When
-                // it is on it resets.
-                if (!ixrifenControl.CropFeatureStatus)
+                try
                 {
-                    // Every field must parse as a ushort (0 to 65535). Text that is empty,
-                    // non-numeric or too large throws, and nothing in this handler catches it.
-                    if (ushort.Parse(CropInfoWidth.Text) == 0 || ushort.Parse(CropInfoHeight.Text) == 0)
+                    // The button toggles. When the status is off it validates and sets the crop. When
+                    // it is on it resets.
+                    if (!ixrifenControl.CropFeatureStatus)
                     {
-                        var messageDialog = new MessageDialog("The width and height must not be equal to 0", "ERROR");
-                        await messageDialog.ShowAsync();
-                        return;
-                    }
-                    else if (ushort.Parse(CropInfoWidth.Text) % 8 != 0 || ushort.Parse(CropInfoHeight.Text) % 8 != 0)
-                    {
-                        var messageDialog = new MessageDialog("SD-W: W and H parameters set to be a multiple of 8, SD-C: W parameter set to be a multiple of 16 and H parameter set to be a multiple of 8", "Parameters Note");
-                        await messageDialog.ShowAsync();
-                        return;
-                    }
+                        // Every field must parse as a ushort (0 to 65535). Text that is empty,
+                        // non-numeric or too large throws, and the catch below shows it as abnormal.
+                        if (ushort.Parse(CropInfoWidth.Text) == 0 || ushort.Parse(CropInfoHeight.Text) == 0)
+                        {
+                            var messageDialog = new MessageDialog("The width and height must not be equal to 0", "ERROR");
+                            await messageDialog.ShowAsync();
+                            return;
+                        }
+                        else if (ushort.Parse(CropInfoWidth.Text) % 8 != 0 || ushort.Parse(CropInfoHeight.Text) % 8 != 0)
+                        {
+                            var messageDialog = new MessageDialog("SD-W: W and H parameters set to be a multiple of 8, SD-C: W parameter set to be a multiple of 16 and H parameter set to be a multiple of 8", "Parameters Note");
+                            await messageDialog.ShowAsync();
+                            return;
+                        }
 
-                    // The Int16 cast turns values above 32767 into negatives, which fail the > 0
-                    // test. The crop rectangle must also fit within 3840x2160, for example width
-                    // 1920 at X 1920 fits and X 1921 does not.
-                    if ((Int16)ushort.Parse(CropInfoWidth.Text) > 0 && (Int16)ushort.Parse(CropInfoHeight.Text) > 0
-                        && ushort.Parse(CropInfoRelaySet.Text) >= 0
-                        && ((ushort.Parse(CropInfoWidth.Text) + ushort.Parse(CropInfoX.Text) <= 3840) //4K
-                        && (ushort.Parse(CropInfoHeight.Text) + ushort.Parse(CropInfoY.Text) <= 2160)))
+                        // The Int16 cast turns values above 32767 into negatives, which fail the > 0
+                        // test. The crop rectangle must also fit within 3840x2160, for example width
+                        // 1920 at X 1920 fits and X 1921 does not.
+                        if ((Int16)ushort.Parse(CropInfoWidth.Text) > 0 && (Int16)ushort.Parse(CropInfoHeight.Text) > 0
+                            && ushort.Parse(CropInfoRelaySet.Text) >= 0
+                            && ((ushort.Parse(CropInfoWidth.Text) + ushort.Parse(CropInfoX.Text) <= 3840) //4K
+                            && (ushort.Parse(CropInfoHeight.Text) + ushort.Parse(CropInfoY.Text) <= 2160)))
+                        {
+                            // The button is disabled during the device call so that a second click
+                            // cannot send overlapping requests.
+                            CropInfoButton.IsEnabled = false;
+
+                            await ixrifenControl.SetCropFeatureParameters(ushort.Parse(CropInfoTime.Text),
+                                ushort.Parse(CropInfoRelaySet.Text),
+                                ushort.Parse(CropInfoWidth.Text),
+                                ushort.Parse(CropInfoHeight.Text),
+                                ushort.Parse(CropInfoX.Text),
+                                ushort.Parse(CropInfoY.Text));
+
+                            string msg = "Relay times : " + CropInfoRelayTimes.Text +
+                                "\nRelay set : " + CropInfoRelaySet.Text +
+                                "\nTime : " + CropInfoTime.Text +
+                                "\nWidth : " + CropInfoWidth.Text +
+                                "\nHeight : " + CropInfoHeight.Text +
+                                "\nX : " + CropInfoX.Text +
+                                "\nY : " + CropInfoY.Text + "\n";
+                            Debug.WriteLine(msg);
+
+                            //Set successfully
+                            ixrifenControl.CropFeatureStatus = true;
+                            CropInfoButton.Content = "Set (On)";
+
+                            CropInfoButton.IsEnabled = true;
+                        }
+                        else
+                        {
+                            var messageDialog = new MessageDialog("At least one parameter value is abnormal", "ERROR");
+                            await messageDialog.ShowAsync();
+                            return;
+                        }
+                    }
+                    else
                     {
-                        // The button is disabled during the device call so that a second click
-                        // cannot send overlapping requests.
+                        //Reset(Off)
+
                         CropInfoButton.IsEnabled = false;
 
-                        await ixrifenControl.SetCropFeatureParameters(ushort.Parse(CropInfoTime.Text),
-                            ushort.Parse(CropInfoRelaySet.Text),
-                            ushort.Parse(CropInfoWidth.Text),
-                            ushort.Parse(CropInfoHeight.Text),
-                            ushort.Parse(CropInfoX.Text),
-                            ushort.Parse(CropInfoY.Text));
+                        // A return value of 1 means the reset succeeded. Any other value re-sends the
+                        // current field values so the device keeps its crop, and an error is shown.
+                        ushort nError = ixrifenControl.ResetCropFeatureParameters();
+                        if (nError == 1)
+                        {
+                            //reset successfully
+                            ixrifenControl.CropFeatureStatus = false;
+                            CropInfoButton.Content = "Set (Off)";
+                        }
+                        else
+                        {
+                            await ixrifenControl.SetCropFeatureParameters(
+                                ushort.Parse(CropInfoTime.Text),
+                                ushort.Parse(CropInfoRelaySet.Text),
+                                ushort.Parse(CropInfoWidth.Text),
+                                ushort.Parse(CropInfoHeight.Text),
+                                ushort.Parse(CropInfoX.Text),
+                                ushort.Parse(CropInfoY.Text));
 
-                        string msg = "Relay times : " + CropInfoRelayTimes.Text +
-                            "\nRelay set : " + CropInfoRelaySet.Text +
-                            "\nTime : " + CropInfoTime.Text +
-                            "\nWidth : " + CropInfoWidth.Text +
-                            "\nHeight : " + CropInfoHeight.Text +
-                            "\nX : " + CropInfoX.Text +
-                            "\nY : " + CropInfoY.Text + "\n";
-                        Debug.WriteLine(msg);
-
-                        //Set successfully
-                        ixrifenControl.CropFeatureStatus = true;
-                        CropInfoButton.Content = "Set (On)";
+                            var messageDialog = new MessageDialog("At least one parameter value is abnormal", "ERROR");
+                            await messageDialog.ShowAsync();
+                        }
 
                         CropInfoButton.IsEnabled = true;
                     }
-                    else
-                    {
-                        var messageDialog = new MessageDialog("At least one parameter value is abnormal", "ERROR");
-                        await messageDialog.ShowAsync();
-                        return;
-                    }
                 }
-                else
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
-                    //Reset(Off)
-
-                    CropInfoButton.IsEnabled = false;
-
-                    // A return value of 1 means the reset succeeded. Any other value re-sends the
-                    // current field values so the device keeps its crop, and an error is shown.
-                    ushort nError = ixrifenControl.ResetCropFeatureParameters();
-                    if (nError == 1)
-                    {
-                        //reset successfully
-                        ixrifenControl.CropFeatureStatus = false;
-                        CropInfoButton.Content = "Set (Off)";
-                    }
-                    else
-                    {
-                        await ixrifenControl.SetCropFeatureParameters(
-                            ushort.Parse(CropInfoTime.Text),
-                            ushort.Parse(CropInfoRelaySet.Text),
-                            ushort.Parse(CropInfoWidth.Text),
-                            ushort.Parse(CropInfoHeight.Text),
-                            ushort.Parse(CropInfoX.Text),
-                            ushort.Parse(CropInfoY.Text));
-
-                        var messageDialog = new MessageDialog("At least one parameter value is abnormal", "ERROR");
-                        await messageDialog.ShowAsync();
-                    }
-
                     CropInfoButton.IsEnabled = true;
+                    var messageDialog = new MessageDialog("At least one parameter value is abnormal", "ERROR");
+                    await messageDialog.ShowAsync();
                 }
             }
         }
@@ -663,66 +672,76 @@ namespace UVCWindows
         {
             if (ixrifenControl != null)
             {
-                if (!ixrifenControl.AutoCropStatus)
+                // A field that is empty or not a number from 0 to 65535 is shown as abnormal.
+                try
                 {
-                    // The mode must be 0, 1 or 2. The Int16 cast makes values at 32768 and above
-                    // negative so they fail the check.
-                    if ((Int16)ushort.Parse(AutoCropInfoMode.Text) >= 0 && ushort.Parse(AutoCropInfoRelaySet.Text) >= 0 && ushort.Parse(AutoCropInfoMode.Text) <= 2)
+                    if (!ixrifenControl.AutoCropStatus)
                     {
+                        // The mode must be 0, 1 or 2. The Int16 cast makes values at 32768 and above
+                        // negative so they fail the check.
+                        if ((Int16)ushort.Parse(AutoCropInfoMode.Text) >= 0 && ushort.Parse(AutoCropInfoRelaySet.Text) >= 0 && ushort.Parse(AutoCropInfoMode.Text) <= 2)
+                        {
+                            AutoCropButton.IsEnabled = false;
+
+                            // The mode is parsed as int and then narrowed. Negative input already
+                            // failed the range check above.
+                            await ixrifenControl.SetAutoCropParameters(ushort.Parse(AutoCropInfoTime.Text),
+                                (ushort)int.Parse(AutoCropInfoMode.Text),
+                                ushort.Parse(AutoCropInfoRelaySet.Text));
+
+                            string msg = "Relay times : " + AutoCropInfoRelayTimes.Text +
+                                "\nRelay set : " + AutoCropInfoRelaySet.Text +
+                                "\nMode : " + AutoCropInfoMode.Text +
+                                "\nTime : " + AutoCropInfoTime.Text + "\n";
+                            Debug.WriteLine(msg);
+
+                            //Set successfully
+                            ixrifenControl.AutoCropStatus = true;
+                            AutoCropButton.Content = "Autocrop (On)";
+
+                            AutoCropButton.IsEnabled = true;
+                        }
+                        else
+                        {
+                            var messageDialog = new MessageDialog("Valid range per mode: 0, 1, 2", "ERROR");
+                            await messageDialog.ShowAsync();
+                            return;
+                        }
+                    }
+                    else
+                    {
+                        //Reset(Off)
+
                         AutoCropButton.IsEnabled = false;
 
-                        // The mode is parsed as int and then narrowed. Negative input already
-                        // failed the range check above.
-                        await ixrifenControl.SetAutoCropParameters(ushort.Parse(AutoCropInfoTime.Text),
-                            (ushort)int.Parse(AutoCropInfoMode.Text),
-                            ushort.Parse(AutoCropInfoRelaySet.Text));
+                        // A return value of 1 means the reset succeeded. Otherwise the current fields
+                        // are re-sent and an error is shown.
+                        ushort nError = ixrifenControl.ResetAutoCropParameters();
+                        if (nError == 1)
+                        {
+                            //reset successfully
+                            ixrifenControl.AutoCropStatus = false;
+                            AutoCropButton.Content = "Autocrop (Off)";
+                        }
+                        else
+                        {
+                            await ixrifenControl.SetAutoCropParameters(
+                                ushort.Parse(AutoCropInfoTime.Text),
+                                (ushort)int.Parse(AutoCropInfoMode.Text),
+                                ushort.Parse(AutoCropInfoRelaySet.Text));
 
-                        string msg = "Relay times : " + AutoCropInfoRelayTimes.Text +
-                            "\nRelay set : " + AutoCropInfoRelaySet.Text +
-                            "\nMode : " + AutoCropInfoMode.Text +
-                            "\nTime : " + AutoCropInfoTime.Text + "\n";
-                        Debug.WriteLine(msg);
-
-                        //Set successfully
-                        ixrifenControl.AutoCropStatus = true;
-                        AutoCropButton.Content = "Autocrop (On)";
+                            var messageDialog = new MessageDialog("At least one parameter value is abnormal", "ERROR");
+                            await messageDialog.ShowAsync();
+                        }
 
                         AutoCropButton.IsEnabled = true;
                     }
-                    else
-                    {
-                        var messageDialog = new MessageDialog("Valid range per mode: 0, 1, 2", "ERROR");
-                        await messageDialog.ShowAsync();
-                        return;
-                    }
                 }
-                else
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
-                    //Reset(Off)
-
-                    AutoCropButton.IsEnabled = false;
-
-                    // A return value of 1 means the reset succeeded. Otherwise the current fields
-                    // are re-sent and an error is shown.
-                    ushort nError = ixrifenControl.ResetAutoCropParameters();
-                    if (nError == 1)
-                    {
-                        //reset successfully
-                        ixrifenControl.AutoCropStatus = false;
-                        AutoCropButton.Content = "Autocrop (Off)";
-                    }
-                    else
-                    {
-                        await ixrifenControl.SetAutoCropParameters(
-                            ushort.Parse(AutoCropInfoTime.Text),
-                            (ushort)int.Parse(AutoCropInfoMode.Text),
-                            ushort.Parse(AutoCropInfoRelaySet.Text));
-
-                        var messageDialog = new MessageDialog("At least one parameter value is abnormal", "ERROR");
-                        await messageDialog.ShowAsync();
-                    }
-
                     AutoCropButton.IsEnabled = true;
+                    var messageDialog = new MessageDialog("At least one parameter value is abnormal", "ERROR");
+                    await messageDialog.ShowAsync();
                 }
             }
         }
@@ -746,10 +765,17 @@ namespace UVCWindows
                     // scene-switch request.
                     await Task.Delay(100);
                     // 0 means failure and 1 means success. Any other value shows nothing.
-                    nError = await ixrifenControl.SetSceneSwitchFile(updateServerProtocol, updateServerBaseUrl, updateServerPort,
-                        file.Path, updateServerAccessToken,
-                        ushort.Parse(SwitchCameraInfoRelaySet.Text),
-                        ushort.Parse(SwitchCameraInfoTime.Text), 0);
+                    // A relay set or time that is not a number from 0 to 65535 sends nothing and leaves 0.
+                    try
+                    {
+                        nError = await ixrifenControl.SetSceneSwitchFile(updateServerProtocol, updateServerBaseUrl, updateServerPort,
+                            file.Path, updateServerAccessToken,
+                            ushort.Parse(SwitchCameraInfoRelaySet.Text),
+                            ushort.Parse(SwitchCameraInfoTime.Text), 0);
+                    }
+                    catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+                    {
+                    }
 
                     string str;
 
@@ -776,9 +802,11 @@ namespace UVCWindows
                     }
 
                     //switch camera
+                    // The camera may have left the list meanwhile, leaving only the no-device item.
                     await CleanupCameraAsync();
                     CameraDevices.SelectedIndex = 0;
-                    CameraDevices.SelectedIndex = 1;
+                    if (CameraDevices.Items.Count > 1)
+                        CameraDevices.SelectedIndex = 1;
                 }
             }
         }
