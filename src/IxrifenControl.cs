@@ -162,7 +162,7 @@ namespace UVCWindows
             HashAlgorithmProvider hashProvider = HashAlgorithmProvider.OpenAlgorithm(HashAlgorithmNames.Md5);
             CryptographicHash hashFunc = hashProvider.CreateHash();
 
-            var stream = await file.OpenSequentialReadAsync();
+            using var stream = await file.OpenSequentialReadAsync();
 
             Windows.Storage.Streams.Buffer readBuffer = new Windows.Storage.Streams.Buffer(MaxBufferSize);
 
