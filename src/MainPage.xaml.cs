@@ -439,9 +439,9 @@ namespace UVCWindows
                 // another app, whatever the real cause.
                 var messageDialog = new MessageDialog(er.Message, "Another app currently using");
                 await messageDialog.ShowAsync();
-                // Clearing the flag does not by itself recreate the camera. InitializeCameraAsync
-                // returns at once while _mediaCapture is non-null.
-                _isInitialized = false;
+                // The running camera is released and opened again. While InitializeCameraAsync
+                // itself reads the versions, both calls find nothing to do.
+                await CleanupCameraAsync();
                 await InitializeCameraAsync();
 
                 Debug.WriteLine(er.Message);
