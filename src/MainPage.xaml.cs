@@ -147,14 +147,19 @@ namespace UVCWindows
                 // Initialize MediaCapture
                 try
                 {
-                    // On a failure, such as a busy device or denied access, the capture and the
+                    // On a failure, such as denied access, or a device that another app holds,
+                    // which may first show at the preview start, the preview, the capture and the
                     // control are released and nothing below runs, so a later call can try again.
                     await _mediaCapture.InitializeAsync(settings);
                     Debug.WriteLine("settings _mediaCapture");
+
+                    // The preview starts before the format list is built.
+                    await StartPreviewAsync();
                 }
                 catch (Exception ex)
                 {
                     Debug.WriteLine(ex.StackTrace);
+                    ReleasePreview();
                     _mediaCapture.Failed -= MediaCapture_Failed;
                     _mediaCapture.Dispose();
                     _mediaCapture = null;
@@ -162,8 +167,6 @@ namespace UVCWindows
                     return;
                 }
 
-                // The preview starts before the format list is built.
-                await StartPreviewAsync();
                 await InitializeCameraUIAsync();
 
                 // Versions are read before the crop parameters, and this call shares the same
