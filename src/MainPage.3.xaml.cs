@@ -138,8 +138,16 @@ namespace UVCWindows
                     DeviceId controlId = new DeviceId(device.Id);
                     if (cameraId.Check(controlId))
                     {
-                        deviceIsFound = true;
-                        await CurrentPage.Enable_Ixrifen_Control(device.Id);
+                        // A control device that can't be opened, such as one that another app
+                        // holds, counts as not found, instead of throwing into the caller.
+                        try
+                        {
+                            await CurrentPage.Enable_Ixrifen_Control(device.Id);
+                            deviceIsFound = true;
+                        }
+                        catch (Exception)
+                        {
+                        }
                         break;
                     }
                 }
