@@ -373,8 +373,8 @@ namespace UVCWindows
             VersionInfo info = Task.Run(() => GetVersion()).GetAwaiter().GetResult();
             return new Dictionary<int, byte[]>
             {
-                { MainPage.Version_Battery_Manufacture_Offset, Encoding.ASCII.GetBytes(info.Hardware.ToString()) },
-                { MainPage.Version_Live_Use_Offset, Numbers(info.Firmware).Select(n => (byte)n).ToArray() }
+                { MainPage.Version_Hardware_Offset, Encoding.ASCII.GetBytes(info.Hardware.ToString()) },
+                { MainPage.Version_Firmware_Offset, Numbers(info.Firmware).Select(n => (byte)n).ToArray() }
             };
         }
 

@@ -53,21 +53,21 @@ namespace UVCWindows
             // Cleanup the cameraDevices.
             if (currentCameraDeviceItem.CameraDevice != null)
             {
-                bool isExist = true;
+                bool isGone = true;
                 foreach (DeviceInformation device in allVideoDevices)
                 {
-                    // isExist stays true only when no enumerated video device has the current
+                    // isGone stays true only when no enumerated video device has the current
                     // camera's Id, that is, when it has gone away.
                     if (currentCameraDeviceItem.CameraDevice.Id == device.Id)
                     {
-                        isExist = false;
+                        isGone = false;
                         break;
                     }
                 }
 
                 // The vanished camera's preview and capture are torn down before the selection
                 // falls back to the no-device item.
-                if (isExist)
+                if (isGone)
                 {
                     await StopPreviewAsync();
                     await CleanupCameraAsync();
@@ -193,7 +193,7 @@ namespace UVCWindows
             await ixrifenControl.SetSwitchCamera(info);
         }
 
-        private async void AutoOpenCameraInfoClick(object sender, RoutedEventArgs e)
+        private async void ChooseFileClick(object sender, RoutedEventArgs e)
         {
             var openPicker = new FileOpenPicker();
             openPicker.FileTypeFilter.Add("*");

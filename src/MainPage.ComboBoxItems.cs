@@ -262,7 +262,7 @@ namespace UVCWindows
         /// <summary>
         /// Turns on every control-device setting. The version texts are left unchanged.
         /// </summary>
-        private void Enable_All_ComboBoxItem()
+        private void Enable_All_Control_Settings()
         {
             CropInfoX.IsEnabled = true;
             CropInfoY.IsEnabled = true;
@@ -294,7 +294,7 @@ namespace UVCWindows
         /// Along with disabling the settings, the version texts are reset to "Unknown" so no values
         /// from an earlier device stay on screen.
         /// </summary>
-        private void Disable_All_ComboBoxItem()
+        private void Disable_All_Control_Settings()
         {
             HardwareVersionText.Text = "Unknown";
             FirmwareVersionText.Text = "Unknown";

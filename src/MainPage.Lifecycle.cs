@@ -66,7 +66,7 @@ namespace UVCWindows
             await this.CleanupUiAsync();
         }
 
-        private async void OnForegroundActivated(
+        private async void OnSoundLevelChanged(
             SystemMediaTransportControls sender,
             SystemMediaTransportControlsPropertyChangedEventArgs args)
         {

@@ -76,8 +76,8 @@ namespace UVCWindows
         private const string WEB_SERVICE_DEFAULT_ACCESS_TOKEN = "";
 
         // Keys of GetVersionFromDevice: the offsets of the Hardware and Firmware slots in VersionInfo
-        internal const int Version_Battery_Manufacture_Offset = 0;
-        internal const int Version_Live_Use_Offset = 8;
+        internal const int Version_Hardware_Offset = 0;
+        internal const int Version_Firmware_Offset = 8;
 
         public MainPage()
         {
@@ -343,14 +343,14 @@ namespace UVCWindows
                     {
                         switch (kvp.Key)
                         {
-                            case Version_Battery_Manufacture_Offset:
+                            case Version_Hardware_Offset:
 
                                 // The hardware version is shown as ASCII text, not as numbers.
                                 HardwareVersionText.Text = Encoding.ASCII.GetString(kvp.Value);
                                 Debug.WriteLine(HardwareVersionText.Text);
                                 break;
 
-                            case Version_Live_Use_Offset:
+                            case Version_Firmware_Offset:
 
                                 FirmwareVersionText.Text = kvp.Value[0].ToString() + "." +
                                     kvp.Value[1].ToString() + "." +
@@ -500,9 +500,9 @@ namespace UVCWindows
         {
             // The control-device settings follow whether an IXRIFEN control is open.
             if (ixrifenControl != null)
-                Enable_All_ComboBoxItem();
+                Enable_All_Control_Settings();
             else
-                Disable_All_ComboBoxItem();
+                Disable_All_Control_Settings();
         }
 
         #region register eventhandler
@@ -510,12 +510,12 @@ namespace UVCWindows
         {
             // This subscription is the only route by which later transport-control changes re-run
             // the camera's cleanup or initialization.
-            _systemMediaControls.PropertyChanged += OnForegroundActivated;
+            _systemMediaControls.PropertyChanged += OnSoundLevelChanged;
         }
 
         private void UnregisterEventHandlers()
         {
-            _systemMediaControls.PropertyChanged -= OnForegroundActivated;
+            _systemMediaControls.PropertyChanged -= OnSoundLevelChanged;
         }
         #endregion
 
