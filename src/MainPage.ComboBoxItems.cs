@@ -86,24 +86,24 @@ namespace UVCWindows
                     // VID is "VID_1234" and PID is "PID_5678". The "#" searched for is the first
                     // one after the PID, and the "&" is the last one before "{". That gives a
                     // CustomId of "7&abc&0".
-                    int index_1 = Id.IndexOf("VID_");
-                    if (index_1 < 0) return;
+                    int vidIndex = Id.IndexOf("VID_");
+                    if (vidIndex < 0) return;
                     // The 8 characters are the "VID_" or "PID_" prefix plus four digits. The
                     // prefix is kept in the stored value.
-                    VID = Id.Substring(index_1, 8);
-                    int index_2 = Id.IndexOf("PID_", index_1 + 8);
-                    if (index_2 < 0) return;
-                    PID = Id.Substring(index_2, 8);
-                    int index_3 = Id.IndexOf("#", index_2 + 8);
-                    if (index_3 < 0) return;
-                    int index_4 = Id.IndexOf("{", index_3 + 1);
-                    if (index_4 < 0) return;
+                    VID = Id.Substring(vidIndex, 8);
+                    int pidIndex = Id.IndexOf("PID_", vidIndex + 8);
+                    if (pidIndex < 0) return;
+                    PID = Id.Substring(pidIndex, 8);
+                    int hashIndex = Id.IndexOf("#", pidIndex + 8);
+                    if (hashIndex < 0) return;
+                    int braceIndex = Id.IndexOf("{", hashIndex + 1);
+                    if (braceIndex < 0) return;
                     // LastIndexOf is applied only to the text before "{", so any "&" inside the
                     // braces is never used. An instance part with no "&", such as a plain serial
                     // number, is taken whole, up to the "#" before "{".
-                    int index_5 = Id.Substring(0, index_4).LastIndexOf("&");
-                    if (index_5 < index_3) index_5 = index_4 - 1;
-                    CustomId = Id.Substring(index_3 + 1, index_5 - index_3 - 1);
+                    int ampersandIndex = Id.Substring(0, braceIndex).LastIndexOf("&");
+                    if (ampersandIndex < hashIndex) ampersandIndex = braceIndex - 1;
+                    CustomId = Id.Substring(hashIndex + 1, ampersandIndex - hashIndex - 1);
                 }
                 /// <summary>
                 /// A part the parser could not find stays null. Two ids that both lack it still
@@ -219,7 +219,6 @@ namespace UVCWindows
             /// </summary>
             internal CameraDeviceWatcher(MainPage page)
             {
-                deviceWatcher = null;
                 mainPage = page;
                 deviceWatcher = DeviceInformation.CreateWatcher(DeviceClass.VideoCapture);
                 deviceWatcher.Added += DeviceWatcher_Added;
