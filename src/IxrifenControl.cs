@@ -138,7 +138,7 @@ namespace UVCWindows
         private async Task SetUpdateDetail( UInt32 len)
         {
             DetailInfo info = new DetailInfo();
-            info.FileLength = (UInt32)len;
+            info.FileLength = len;
             await this.SetDetail(info);
         }
 
@@ -180,11 +180,10 @@ namespace UVCWindows
                 // afterwards lets the device check what it received.
                 hashFunc.Append(readBuf);
                 output.WriteBuffer(readBuf);
-                UInt32 tmp = writeSize;
                 // Each chunk is flushed to the device before the next read, so the writer never
                 // holds more than one chunk.
                 UInt32 result = await usbControl.WriteData(output);
-                writeSize = tmp + result;
+                writeSize += result;
             }
             string hexMd5 = CryptographicBuffer.EncodeToHexString(hashFunc.GetValueAndReset());
 
@@ -226,9 +225,8 @@ namespace UVCWindows
                 var readBuf = CryptographicBuffer.CreateFromByteArray(readBufData);
                 hashFunc.Append(readBuf);
                 output.WriteBytes(readBufData);
-                UInt32 tmp = writeSize;
                 UInt32 result = await usbControl.WriteData(output);
-                writeSize = tmp + result;
+                writeSize += result;
             }
             string hexMd5 = CryptographicBuffer.EncodeToHexString(hashFunc.GetValueAndReset());
 

@@ -103,14 +103,12 @@ namespace UVCWindows
                     CameraDevices.Items.Add(deviceItem);
                 }
 
-                CameraDeviceItem noDeviceItem = noDeviceCameraDeviceItem;
-
                 // The no-device item is selected only when no real camera remained selected.
                 if (currentCameraDeviceItem.CameraDevice == null)
                 {
-                    currentCameraDeviceItem = noDeviceItem;
-                    noDeviceItem.IsEnabled = false;
-                    noDeviceItem.IsSelected = true;
+                    currentCameraDeviceItem = noDeviceCameraDeviceItem;
+                    noDeviceCameraDeviceItem.IsEnabled = false;
+                    noDeviceCameraDeviceItem.IsSelected = true;
                 }
             });
         }
@@ -175,7 +173,7 @@ namespace UVCWindows
             SwitchCameraInfo info = await ixrifenControl.GetSwitchCamera();
 
             // This flips the camera mode. 0 becomes 1, and any other value, not only 1, becomes 0.
-            if ((info.mode == 0))
+            if (info.mode == 0)
                 info.mode = 1;
             else
                 info.mode = 0;

@@ -120,7 +120,7 @@ namespace UVCWindows
             {
                 // Text that is not a version, such as "Unknown" before the versions are read,
                 // skips the fallback, and the camera is only rebooted.
-                if (System.Version.TryParse($"{ApplicationVersionText.Text}", out var latestAppVer) &&
+                if (System.Version.TryParse(ApplicationVersionText.Text, out var latestAppVer) &&
                     latestAppVer >= new System.Version(0, 0, 0, 700))
                 {
                     /// Do Camera Fallback Depends on User selection Before Reboot.
@@ -231,8 +231,8 @@ namespace UVCWindows
             {
                 ans = null;
             }
-            System.Diagnostics.Debug.WriteLine($"Data from server: {ans}");
-            if (ans == null || !Version.TryParse($"{ans}", out Version queryVer))
+            Debug.WriteLine($"Data from server: {ans}");
+            if (ans == null || !Version.TryParse(ans, out Version queryVer))
             {
                 return new Version(0, 0, 0, 0);
             }

@@ -91,7 +91,7 @@ namespace UVCWindows
 					 "?version=" + getDeviceVersion +
 					 "&accessToken=" + updateServerAccessToken;
 
-			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(getURL);
+			WebRequest request = WebRequest.Create(getURL);
 			var webResponse = await request.GetResponseAsync();
 			var fileStream = webResponse.GetResponseStream();
 			uint uploadSize = (uint)webResponse.ContentLength;

@@ -389,8 +389,8 @@ namespace UVCWindows
                         byte[] tmp = new byte[versionAp0App.Length];
                         Array.Copy(versionAp0App, 0, tmp, 0, versionAp0App.Length);
 
-                        tmp[2] = (byte)(((int)tmp[2]) >> 4);
-                        tmp[1] = (byte)(((int)tmp[1]) >> 4);
+                        tmp[2] = (byte)(tmp[2] >> 4);
+                        tmp[1] = (byte)(tmp[1] >> 4);
 
                         ApplicationVersionText.Text = tmp[0].ToString() + "." +
                             tmp[1].ToString() + "." +
@@ -398,8 +398,6 @@ namespace UVCWindows
                             tmp[3].ToString();
 
                         Debug.WriteLine(ApplicationVersionText.Text);
-
-                        tmp = null;
                     }
 
                     var httpServerVersionInfo = await ixrifenControl.ReadAp0WinUsbConfigVersionAsync();
@@ -1007,11 +1005,9 @@ namespace UVCWindows
                         nError = WebServerControl.ERR_HTTP_COMMUNICATION;
                     }
 
-                    ushort _error = nError;
-
                     // Each known code maps to one dialog. An unknown code leaves messageDialog
                     // null and the user sees nothing.
-                    switch (_error)
+                    switch (nError)
                     {
                         case WebServerControl.ERR_OK:
                             Debug.WriteLine("Control Successfully");
@@ -1109,9 +1105,8 @@ namespace UVCWindows
                 {
                     // Application now has read/write access to the picked file
                     CustomFilePath.Text = file.Path;
-                    ushort nError = 0;
                     // The result is only logged and no dialog reports success or failure.
-                    nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl, updateServerPort, file.Path, updateServerAccessToken, index);
+                    ushort nError = await ixrifenControl.SetUpdateServer(updateServerProtocol, updateServerBaseUrl, updateServerPort, file.Path, updateServerAccessToken, index);
                     Debug.WriteLine("ERROR: " + nError);
                 }
                 else
